@@ -278,12 +278,12 @@ namespace org.symefen.lumos.Kernel.DMX
 			}
 			else if (Object.Equals(parameter, PARA_VERSION))
 			{
-				// Version and serial are sent without the instance offset.
+				// Version is sent without the instance offset.
 				return FendezoWrapper.DasUsbCommand(FendezoWrapper.DHC_VERSION, 0, NULL);
 			}
 			else if (Object.Equals(parameter, PARA_SERIAL))
 			{
-				return FendezoWrapper.DasUsbCommand(FendezoWrapper.DHC_SERIAL, 0, NULL);
+				return FendezoWrapper.DasUsbCommand(FendezoWrapper.DHC_SERIAL + _instoffset, 0, NULL);
 			}
 			return null;
 		}
