@@ -92,10 +92,13 @@ namespace org.symefen.lumos.Kernel.DMX
             switch (meta.ModelID)
             {
                 case "EASYVIEW":
-                    // Post-decrement means a second request drives the count below zero and gets
-                    // null; the disposal handler restores one count per disposed instance.
-                    if (_easyViewInstancesLeft-- > 0)
+                    // A second request leaves the count at zero and gets null; the disposal handler
+                    // restores one count per disposed instance.
+                    if (_easyViewInstancesLeft > 0)
+                    {
+                        _easyViewInstancesLeft--;
                         return new SunliteMagic3DEasyView(meta);
+                    }
                     break;
 
                 case "SIUDI":

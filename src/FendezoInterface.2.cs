@@ -40,7 +40,7 @@ namespace org.symefen.lumos.Kernel.DMX
             foreach (Pair<int, int> currentIface in FendezoWrapper.GetInterfaceList())
             {
                 int serialno = currentIface.Right;
-                if (serialno.Equals(metadata.SerialNr))
+                if (serialno.ToString().Equals(metadata.SerialNr))
                 {
                     _instc = currentIface.Left;
                     break;
@@ -268,7 +268,7 @@ namespace org.symefen.lumos.Kernel.DMX
                 return FendezoWrapper.DasUsbCommand(FendezoWrapper.DHC_VERSION, 0, NULL);
 
             if (Object.Equals(parameter, PARA_SERIAL))
-                return FendezoWrapper.DasUsbCommand(FendezoWrapper.DHC_SERIAL, 0, NULL);
+                return FendezoWrapper.DasUsbCommand(FendezoWrapper.DHC_SERIAL + _instoffset, 0, NULL);
 
             return null;
         }
@@ -293,9 +293,6 @@ namespace org.symefen.lumos.Kernel.DMX
                 int tmp = Convert.ToInt32(value);
                 if (tmp < 0 || tmp > 255)
                     throw new ArgumentException("Valid range for parameter Startbyte is 0 - 255");
-                // Testing also stores the value, although it is not sent to the device until it is
-                // set.
-                this._startbyte = Convert.ToByte(value);
                 return true;
             }
             return false;

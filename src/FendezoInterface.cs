@@ -314,9 +314,6 @@ namespace org.symefen.lumos.Kernel.DMX
 				{
 					throw new ArgumentException("Valid range for parameter Startbyte is 0 - 255");
 				}
-				// A test also stores the value, but only SetParameterInternal sends it to the
-				// device.
-				_startbyte = Convert.ToByte(value);
 				return true;
 			}
 			else

@@ -96,10 +96,9 @@ namespace org.symefen.lumos.Kernel.DMX
 						// check number of free ports
 						serial = DasUsbCommand(offset + DHC_SERIAL, 0, NULL);
 						ports = 0;
-						// Only the first two ports are probed, so a device opened here reports at
-						// most 2 ports. Probed ports are left in output mode when the device is
-						// closed.
-						for (int i = 0; i < 2; i++)
+						// Each port is probed. Probed ports are left in output mode when the device
+						// is closed.
+						for (int i = 0; i < DMXENABLE.Length; i++)
 						{
 							if (DasUsbCommand(offset + DMXENABLE[i], 1, NULL) == DHE_OK)
 							{

@@ -199,8 +199,6 @@ namespace org.symefen.lumos.Kernel.DMX
                     return false;
                 }
 
-                _language = PARA_LANGUAGE_M[valueIndex];
-
                 return true;
             }
 

@@ -172,7 +172,6 @@ namespace org.symefen.lumos.Kernel.DMX {
                 if (index < 0 || index >= PARA_LANGUAGE_M.Length) {
                     return false;
                 }
-                _language = PARA_LANGUAGE_M[index];
                 return true;
             }
             return false;
