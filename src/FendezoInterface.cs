@@ -90,7 +90,7 @@ namespace org.symefen.lumos.Kernel.DMX
 				_buffer[i] = Marshal.AllocHGlobal(512);
 				// Copies the zeroed array so each port starts with 512 zero channels in unmanaged
 				// memory.
-				System.Runtime.InteropServices.Marshal.Copy(_mBuffer[i], 0, _buffer[i], 512);
+				Marshal.Copy(_mBuffer[i], 0, _buffer[i], 512);
 
 			}
 		}
@@ -108,26 +108,26 @@ namespace org.symefen.lumos.Kernel.DMX
 		{
 			Logger.Info("Opening interface {0}, this may take a moment...", Metadata.InterfaceID);
 
-			int instance = FendezoWrapper.DasUsbCommand(FendezoWrapper.DHC_OPEN + _instoffset, 0, NULL);
+			int retCode = FendezoWrapper.DasUsbCommand(FendezoWrapper.DHC_OPEN + _instoffset, 0, NULL);
 			// Only error -3 is retried, up to ten more times one second apart, so enabling can
 			// block for about ten seconds. Any other error fails at once.
-			if (instance == -3)
+			if (retCode == -3)
 			{
 				for (int i = 0; i < 10; i++)
 				{
-					Logger.Debug("Could not open SIUDI Interface on try {0}. Error {1} ID: {2}, Instance: {3}", i + 1, instance, Metadata.InterfaceID, _instc);
+					Logger.Debug("Could not open SIUDI Interface on try {0}. Error {1} ID: {2}, Instance: {3}", i + 1, retCode, Metadata.InterfaceID, _instc);
 					Thread.Sleep(1000);
-					instance = FendezoWrapper.DasUsbCommand(FendezoWrapper.DHC_OPEN + _instoffset, 0, NULL);
-					if (instance == FendezoWrapper.DHE_OK)
+					retCode = FendezoWrapper.DasUsbCommand(FendezoWrapper.DHC_OPEN + _instoffset, 0, NULL);
+					if (retCode == FendezoWrapper.DHE_OK)
 					{
 						break;
 					}
 				}
 			}
 
-			if (instance != FendezoWrapper.DHE_OK)
+			if (retCode != FendezoWrapper.DHE_OK)
 			{
-				throw new EnableException("Could not open SIUDI Interface. Error " + instance, EnableException.EReason.GENERIC);
+				throw new EnableException("Could not open SIUDI Interface. Error " + retCode, EnableException.EReason.GENERIC);
 			}
 
 			for (int port = 0; port < _portCount; port++)
