@@ -17,7 +17,7 @@ namespace org.symefen.lumos.Kernel.DMX
         private const string PARA_LANGUAGE = "Language";
 
         private static readonly string EXECUTABLE_NAME = "EasyView.exe";
-        private static readonly string INSTALL_PATH_FILEANME = "visdir.dat";
+        private static readonly string INSTALL_PATH_FILENAME = "visdir.dat";
         private static readonly string DEFAULT_PATH = @"C:\SLMEV";
 
         private static readonly Guid EXCHANGE_GUID = new Guid("{00000000-0000-0000-0000-000000000000}");
@@ -25,8 +25,8 @@ namespace org.symefen.lumos.Kernel.DMX
         private readonly ILumosLog log = LumosLogger.getInstance(typeof(SunliteMagic3DEasyView));
 
         private int _language;
-        private readonly string[] PARA_LANGUAGE_E = { "English", "German" };
-        private readonly int[] PARA_LANGUAGE_M = { SunliteMagic3DEasyViewWrapper.MEVP_LANG_EN, SunliteMagic3DEasyViewWrapper.MEVP_LANG_DE };
+        private readonly string[] PARA_LANGUAGE_NAMES = { "English", "German" };
+        private readonly int[] PARA_LANGUAGE_CODES = { SunliteMagic3DEasyViewWrapper.MEVP_LANG_EN, SunliteMagic3DEasyViewWrapper.MEVP_LANG_DE };
         private string _path = string.Empty;
         private readonly IntPtr[] _buffer = new IntPtr[SunliteMagic3DEasyViewWrapper.MEVP_NB_UNIVERSES];
 
@@ -131,7 +131,7 @@ namespace org.symefen.lumos.Kernel.DMX
             get
             {
                 yield return new DMXInterfaceParameter(PARA_PATH, typeof(PathValue), EDMXInterfaceParameterType.DynamicChoices, new[] { _path });
-                yield return new DMXInterfaceParameter(PARA_LANGUAGE, typeof(string), EDMXInterfaceParameterType.DynamicChoices, PARA_LANGUAGE_E);
+                yield return new DMXInterfaceParameter(PARA_LANGUAGE, typeof(string), EDMXInterfaceParameterType.DynamicChoices, PARA_LANGUAGE_NAMES);
             }
         }
 
@@ -144,7 +144,7 @@ namespace org.symefen.lumos.Kernel.DMX
 
             if (Equals(parameter, PARA_LANGUAGE))
             {
-                return PARA_LANGUAGE_E[Array.IndexOf(PARA_LANGUAGE_M, _language)];
+                return PARA_LANGUAGE_NAMES[Array.IndexOf(PARA_LANGUAGE_CODES, _language)];
             }
 
             return null;
@@ -173,7 +173,7 @@ namespace org.symefen.lumos.Kernel.DMX
 
             if (Equals(parameter, PARA_LANGUAGE))
             {
-                return setLanguage(PARA_LANGUAGE_M[Array.IndexOf(PARA_LANGUAGE_E, (string)value)]);
+                return setLanguage(PARA_LANGUAGE_CODES[Array.IndexOf(PARA_LANGUAGE_NAMES, (string)value)]);
             }
 
             return false;
@@ -193,8 +193,8 @@ namespace org.symefen.lumos.Kernel.DMX
                     return false;
                 }
 
-                var valueIndex = Array.IndexOf(PARA_LANGUAGE_E, (string)value);
-                if (valueIndex < 0 || valueIndex >= PARA_LANGUAGE_M.Length)
+                var valueIndex = Array.IndexOf(PARA_LANGUAGE_NAMES, (string)value);
+                if (valueIndex < 0 || valueIndex >= PARA_LANGUAGE_CODES.Length)
                 {
                     return false;
                 }
@@ -236,9 +236,9 @@ namespace org.symefen.lumos.Kernel.DMX
             string path;
 
             var currentPath = Environment.CurrentDirectory;
-            if (validFilePath(currentPath, INSTALL_PATH_FILEANME))
+            if (validFilePath(currentPath, INSTALL_PATH_FILENAME))
             {
-                path = File.ReadAllText(Path.Combine(currentPath, INSTALL_PATH_FILEANME));
+                path = File.ReadAllText(Path.Combine(currentPath, INSTALL_PATH_FILENAME));
 
                 if (validExecutablePath(path))
                 {

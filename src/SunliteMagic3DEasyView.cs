@@ -16,15 +16,15 @@ namespace org.symefen.lumos.Kernel.DMX {
         #region Constants
 
         private static readonly String EXECUTABLE_NAME = "EasyView.exe";
-        private static readonly String INSTALL_PATH_FILEANME = "visdir.dat";
+        private static readonly String INSTALL_PATH_FILENAME = "visdir.dat";
         private static readonly String DEFAULT_PATH = @"C:\SLMEV";
 
         private static readonly String PARA_PATH = T._("Path");
         private static readonly String PARA_LANGUAGE = T._("Language");
 
-        private readonly String[] PARA_LANGUAGE_E = { "English", "German" };
+        private readonly String[] PARA_LANGUAGE_NAMES = { "English", "German" };
 
-        private readonly int[] PARA_LANGUAGE_M = { SunliteMagic3DEasyViewWrapper.MEVP_LANG_EN, SunliteMagic3DEasyViewWrapper.MEVP_LANG_DE };
+        private readonly int[] PARA_LANGUAGE_CODES = { SunliteMagic3DEasyViewWrapper.MEVP_LANG_EN, SunliteMagic3DEasyViewWrapper.MEVP_LANG_DE };
 
         private static readonly Guid EXCHANGE_GUID = new Guid(@"{00000000-0000-0000-0000-000000000000}");
 
@@ -36,14 +36,14 @@ namespace org.symefen.lumos.Kernel.DMX {
 
         private String _path = String.Empty;
 
-        private readonly IntPtr[] _buffer = new IntPtr[4];
+        private readonly IntPtr[] _buffer = new IntPtr[SunliteMagic3DEasyViewWrapper.MEVP_NB_UNIVERSES];
 
         #endregion
 
         #region Constructor
 
         public SunliteMagic3DEasyView(DMXInterfaceMetadata metadata) : base(metadata, false) {
-            for(var i = 0; i < 4; i++) {
+            for(var i = 0; i < SunliteMagic3DEasyViewWrapper.MEVP_NB_UNIVERSES; i++) {
                 _buffer[i] = Marshal.AllocHGlobal(SunliteMagic3DEasyViewWrapper.MEVP_DMX_MAX_CHANNEL);
             }
             _path = TryGetPath();
@@ -84,7 +84,7 @@ namespace org.symefen.lumos.Kernel.DMX {
             byte[] empty = new byte[SunliteMagic3DEasyViewWrapper.MEVP_DMX_MAX_CHANNEL];
             Array.Clear(empty, 0, SunliteMagic3DEasyViewWrapper.MEVP_DMX_MAX_CHANNEL);
 
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < SunliteMagic3DEasyViewWrapper.MEVP_NB_UNIVERSES; i++)
             {
                 Marshal.Copy(empty, 0, _buffer[i], SunliteMagic3DEasyViewWrapper.MEVP_DMX_MAX_CHANNEL);
             }
@@ -128,7 +128,7 @@ namespace org.symefen.lumos.Kernel.DMX {
         protected override IEnumerable<DMXInterfaceParameter> ParametersInternal {
             get {
                 yield return new DMXInterfaceParameter(PARA_PATH, typeof(PathValue), EDMXInterfaceParameterType.Enabled, null );
-                yield return new DMXInterfaceParameter(PARA_LANGUAGE, typeof(string), EDMXInterfaceParameterType.Enabled, PARA_LANGUAGE_E );
+                yield return new DMXInterfaceParameter(PARA_LANGUAGE, typeof(string), EDMXInterfaceParameterType.Enabled, PARA_LANGUAGE_NAMES );
             }
         }
 
@@ -137,7 +137,7 @@ namespace org.symefen.lumos.Kernel.DMX {
                 return (PathValue)_path;
             }
             if (Equals(parameter, PARA_LANGUAGE)) {
-                return PARA_LANGUAGE_E[Array.IndexOf(PARA_LANGUAGE_M, _language)];
+                return PARA_LANGUAGE_NAMES[Array.IndexOf(PARA_LANGUAGE_CODES, _language)];
             }
             return null;
         }
@@ -155,7 +155,7 @@ namespace org.symefen.lumos.Kernel.DMX {
                 return true;
             }
             if (Equals(parameter, PARA_LANGUAGE)) {
-                return setLanguage(PARA_LANGUAGE_M[Array.IndexOf(PARA_LANGUAGE_E, (string)value)]);
+                return setLanguage(PARA_LANGUAGE_CODES[Array.IndexOf(PARA_LANGUAGE_NAMES, (string)value)]);
             }
             return false;
         }
@@ -168,8 +168,8 @@ namespace org.symefen.lumos.Kernel.DMX {
                 if (!(value is String)) {
                     return false;
                 }
-                var index = Array.IndexOf(PARA_LANGUAGE_E, (string)value);
-                if (index < 0 || index >= PARA_LANGUAGE_M.Length) {
+                var index = Array.IndexOf(PARA_LANGUAGE_NAMES, (string)value);
+                if (index < 0 || index >= PARA_LANGUAGE_CODES.Length) {
                     return false;
                 }
                 return true;
@@ -200,12 +200,12 @@ namespace org.symefen.lumos.Kernel.DMX {
             if (validExecutablePath(_path)) {
                 return _path;
             }
-            String regPath = null;
-            if (validFilePath(Environment.CurrentDirectory, INSTALL_PATH_FILEANME)) {
-                regPath = File.ReadAllText(Path.Combine(Environment.CurrentDirectory, INSTALL_PATH_FILEANME));
+            String installPath = null;
+            if (validFilePath(Environment.CurrentDirectory, INSTALL_PATH_FILENAME)) {
+                installPath = File.ReadAllText(Path.Combine(Environment.CurrentDirectory, INSTALL_PATH_FILENAME));
             }
-            if (validExecutablePath(regPath)) {
-                return regPath;
+            if (validExecutablePath(installPath)) {
+                return installPath;
             }
             String progPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
             if (validExecutablePath(progPath)) {
@@ -218,7 +218,7 @@ namespace org.symefen.lumos.Kernel.DMX {
         #region Dispose
 
         protected override void DisposeHook() {
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < SunliteMagic3DEasyViewWrapper.MEVP_NB_UNIVERSES; i++)
             {
                 Marshal.FreeHGlobal(_buffer[i]);
             }
