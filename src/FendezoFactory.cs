@@ -52,14 +52,12 @@ namespace org.symefen.lumos.Kernel.DMX
 		{
 			get
 			{
-				DMXInterfaceMetadata sunlite;
 				// Only one Easy View may exist. The counter falls on create and rises on dispose,
 				// so the entry is listed only while no Easy View is open.
 				if (_easyViewInstancesLeft > 0)
 				{
-					sunlite = new DMXInterfaceMetadata(VendorID, "EASYVIEW", "EASYVIEW", VendorID, "Magic 3D Easy View", String.Empty,
+					yield return new DMXInterfaceMetadata(VendorID, "EASYVIEW", "EASYVIEW", VendorID, "Magic 3D Easy View", String.Empty,
 						new List<DMXPortMetadata>() { DMXPortMetadata.GetOutputPort(0), DMXPortMetadata.GetOutputPort(1), DMXPortMetadata.GetOutputPort(2), DMXPortMetadata.GetOutputPort(3) }.AsReadOnly(), true, true);
-					yield return sunlite;
 				}
 
 				// Each enumeration queries the DLL again, and that can briefly open and close
